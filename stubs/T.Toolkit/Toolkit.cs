@@ -50,7 +50,7 @@ namespace T.Toolkit
 
         public static ObjectReference ParseObject(string name)
         {
-            string tag = (name ?? "").Trim().TrimStart('@').Trim();
+            string tag = (name ?? "").Trim().TrimStart('@');
             return tag.Length == 0 ? null : new ObjectReference(tag);
         }
 
