@@ -254,7 +254,7 @@ namespace T.Portable.Controls
             Part(w, Geo.Box(1.6, 1.0, 1.0, -5.9, .5, -3.5), MBrick);
             Part(w, Geo.Cyl(.16, 2.6, 12, -5.4, 1.3, -3.2), MDark);
             // Air-cooler bay
-            for (double x = -7.6; x <= -4.0; x += 0.9)
+            for (double x = -7.6; x <= -3.99; x += 0.9)
             {
                 Part(w, Geo.Box(.08, 1.4, .08, x, .7, -4.55), MSteel);
                 Part(w, Geo.Box(.08, 1.4, .08, x, .7, -4.15), MSteel);
