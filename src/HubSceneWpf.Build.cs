@@ -338,12 +338,12 @@ namespace T.Portable.Controls
         void BuildBuildings()
         {
             var w = _opaque;
-            Action<double, double, double, double, double> Tower = (x, z, s, k, m) =>
+            Action<double, double, double, double, double> Tower = (x, z, width, depth, height) =>
             {
-                Part(w, Geo.Box(s, m, k, x, m / 2, z), _glassMat);
-                for (double y = .35; y < m; y += .35)
-                    Part(w, Geo.Box(s + .02, .06, k + .02, x, y, z), MWhite);
-                Part(w, Geo.Box(s + .06, .1, k + .06, x, m + .05, z), MWhite);
+                Part(w, Geo.Box(width, height, depth, x, height / 2, z), _glassMat);
+                for (double y = .35; y < height; y += .35)
+                    Part(w, Geo.Box(width + .02, .06, depth + .02, x, y, z), MWhite);
+                Part(w, Geo.Box(width + .06, .1, depth + .06, x, height + .05, z), MWhite);
             };
             Tower(4.3, .6, 1.0, 1.0, 3.4);
             Tower(5.7, .4, 1.2, .9, 2.3);
@@ -371,16 +371,16 @@ namespace T.Portable.Controls
             var w = _opaque;
             Part(w, Geo.Box(3.2, .12, 1.2, 9.6, .12, 2.5), MPipe);
             // Jetty piles
-            for (double z = 8.4; z <= 11.01; z += .65)
-                foreach (double x in new[] { 2.0, 3.0 })
-                    Part(w, Geo.Cyl(.06, 1.95, 8, z, -.85, x), MDark);
+            for (double x = 8.4; x <= 11.01; x += .65)
+                foreach (double z in new[] { 2.0, 3.0 })
+                    Part(w, Geo.Cyl(.06, 1.95, 8, x, -.85, z), MDark);
             // Loading arms
-            foreach (double x in new[] { 2.1, 2.9 })
+            foreach (double z in new[] { 2.1, 2.9 })
             {
-                Part(w, Geo.Cyl(.08, 1.2, 10, 10.9, .78, x), MSteel);
+                Part(w, Geo.Cyl(.08, 1.2, 10, 10.9, .78, z), MSteel);
                 // Step overwrites these angles from the arm extension on the first frame.
                 var ar = new Arm { Boom = new AxisAngleRotation3D(AxZ, 63.02535746439056), Outer = new AxisAngleRotation3D(AxZ, -131.78029288008932) };
-                var bm = Group(w, Chain(new RotateTransform3D(ar.Boom), T(10.9, 1.4, x)));
+                var bm = Group(w, Chain(new RotateTransform3D(ar.Boom), T(10.9, 1.4, z)));
                 Part(bm, Geo.Box(1.1, .07, .07, .55, 0, 0), MYellow);
                 Part(Group(bm, Chain(new RotateTransform3D(ar.Outer), T(1.1, 0, 0))), Geo.Box(.9, .06, .06, .45, 0, 0), MYellow);
                 _arms.Add(ar);

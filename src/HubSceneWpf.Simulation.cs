@@ -147,8 +147,8 @@ namespace T.Portable.Controls
             double rate = Clamp(_wellRate, 0, 150) / 100;
             // Radians of sun arc: hour 6 is 0, noon π/2, 18 h π; night hours fall outside, making
             // elev negative.
-            double day = (hour - 6) / 12 * Math.PI;          // sun arc 06-18 h
-            double elev = Math.Sin(day);
+            double sunArc = (hour - 6) / 12 * Math.PI;          // sun arc 06-18 h
+            double elev = Math.Sin(sunArc);
             // Noon gives 1.72, clamped to 1; 6 h gives .12; night .06. UpdateDayNight takes this
             // as daylight, so _night is 0 at noon and .94 at night.
             double brightness = Clamp(elev * 1.6 + .12, .06, 1);
@@ -156,7 +156,7 @@ namespace T.Portable.Controls
             if (Math.Abs(hour - _lastHr) > 1e-6)
             {
                 _lastHr = hour;
-                UpdateDayNight(day, elev, brightness);
+                UpdateDayNight(sunArc, elev, brightness);
             }
             // Must follow UpdateDayNight, which changes _night and resets _light; the beacon below
             // reads the new _light.
@@ -195,7 +195,7 @@ namespace T.Portable.Controls
             _windMW = _in.TurbinesRunning ? kinetic * 3 * (_in.ShowOffshore ? _rotors.Count : OnshoreRotors) : 0;
             // Tilt toward the sun, capped at ±.9 rad: flat at noon, .9 rad (about 52°) early in
             // the morning, flat at night.
-            double track = Clamp((Math.PI / 2 - day) * .8, -.9, .9);
+            double track = Clamp((Math.PI / 2 - sunArc) * .8, -.9, .9);
             foreach (var tr in _trackers)
                 tr.Angle = elev > 0 ? track * Rad : 0;
             // Peaks at 12 MW at noon.
