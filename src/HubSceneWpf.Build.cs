@@ -178,7 +178,7 @@ namespace T.Portable.Controls
             BuildTruck(0);
             // Starts the second truck 17 units along the 32-unit loop, about half a lap behind the
             // first.
-            BuildTruck(WaveX1);
+            BuildTruck(17);
             // Transparent parts are added after the opaque build so they draw last.
             Part(_transp, Geo.Walls(WaveX0, WaveX1, WaveZ0, WaveZ1, -1.8, WaveY), MWaterBody);
             _wave = BuildWaveMesh();
@@ -324,7 +324,7 @@ namespace T.Portable.Controls
             // two LPG spheres
             foreach (var c in new[] { new Point(-1.4, 1.8), new Point(.5, 1.8) })
             {
-                Part(w, Geo.Sphere(.75, WaveNx, 16, c.X, 1.15, c.Y, Math.PI), MWhite);
+                Part(w, Geo.Sphere(.75, 24, 16, c.X, 1.15, c.Y, Math.PI), MWhite);
                 for (int i = 0; i < 4; i++)
                 { double a = i * Math.PI / 2 + .78; Part(w, Geo.Box(.07, .8, .07, c.X + Math.Cos(a) * .55, .4, c.Y + Math.Sin(a) * .55), MSteel); }
             }
@@ -379,7 +379,7 @@ namespace T.Portable.Controls
             {
                 Part(w, Geo.Cyl(.08, 1.2, 10, 10.9, .78, z), MSteel);
                 // Step overwrites these angles from the arm extension on the first frame.
-                var ar = new Arm { Boom = new AxisAngleRotation3D(AxZ, 63.02535746439056), Outer = new AxisAngleRotation3D(AxZ, -131.78029288008932) };
+                var ar = new Arm { Boom = new AxisAngleRotation3D(AxZ, 1.1 * Rad), Outer = new AxisAngleRotation3D(AxZ, -2.3 * Rad) };
                 var bm = Group(w, Chain(new RotateTransform3D(ar.Boom), T(10.9, 1.4, z)));
                 Part(bm, Geo.Box(1.1, .07, .07, .55, 0, 0), MYellow);
                 Part(Group(bm, Chain(new RotateTransform3D(ar.Outer), T(1.1, 0, 0))), Geo.Box(.9, .06, .06, .45, 0, 0), MYellow);

@@ -321,7 +321,7 @@ namespace T.Portable.Controls
             _cam.LookDirection = _target - pos;
             _cam.UpDirection = AxY;
             // 16:9 until the control has a size.
-            double aspect = ActualWidth > 0 && ActualHeight > 0 ? ActualWidth / ActualHeight : 1.7777777777777777;
+            double aspect = ActualWidth > 0 && ActualHeight > 0 ? ActualWidth / ActualHeight : 16.0 / 9;
             // The visible height stays ViewHeight / _zoom: at 800 × 450 and zoom 1 the width is
             // 46.2.
             _cam.Width = ViewHeight * aspect / _zoom;

@@ -195,7 +195,7 @@ namespace T.Portable.Controls
         /// <summary>
         /// _phi is measured from the vertical axis; dragging keeps it within .25..1.4 rad.
         /// </summary>
-        double _theta = 0.7853981633974483, _phi = 0.955, _zoom = 1;
+        double _theta = Math.PI / 4, _phi = 0.955, _zoom = 1;
         /// <summary>
         /// ViewHeight is the world height shown at zoom 1; ApplyCamera derives the camera width
         /// from it.
