@@ -125,7 +125,7 @@ namespace T.Portable.Controls
             _alarms.Clear();
             foreach (var token in _alarmKey.Split(new[] { ',', ';', ' ', '|' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var z = _zones.FirstOrDefault((Zone q) =>
+                var z = _zones.FirstOrDefault(q =>
                     string.Equals(q.Id, token.Trim(), StringComparison.OrdinalIgnoreCase));
                 // Unknown ids and repeats are ignored.
                 if (z == null || !_alarms.Add(z.Id))
@@ -176,7 +176,7 @@ namespace T.Portable.Controls
             {
                 _alarmOn = alarmPulse;
                 foreach (var gm in _alarmModels)
-                    gm.Material = alarmPulse ? (Material)MAlarm : null;
+                    gm.Material = alarmPulse ? MAlarm : null;
             }
             // Wind turbines
             double rotorSpeed = _in.TurbinesRunning && windSpeed >= 3 && windSpeed < 25

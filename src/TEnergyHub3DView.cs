@@ -42,7 +42,6 @@ namespace T.Portable.Controls
         // ---------------------------------------------------------------
         public TEnergyHub3DView()
         {
-            // Without a minimum size, the control collapses in the IDE grid.
             MinWidth = MinHeight = 40;                                 // avoids the control collapsing in the IDE grid
             // Handlers are attached before the first PushInputs so they are in place for it.
             // _runtime is still false, so nothing is written to tags at this point.
