@@ -264,9 +264,9 @@ namespace T.Portable.Controls
             foreach (var a in _arms)
             {
                 // Exponential ease toward the target; the Min stops overshoot on a large dt.
-                a.C += (target - a.C) * Math.Min(1, dt * 1.5);
-                a.Boom.Angle = (1.1 - .95 * a.C) * Rad;
-                a.Outer.Angle = (-2.3 + .7 * a.C) * Rad;
+                a.Extension += (target - a.Extension) * Math.Min(1, dt * 1.5);
+                a.Boom.Angle = (1.1 - .95 * a.Extension) * Rad;
+                a.Outer.Angle = (-2.3 + .7 * a.Extension) * Rad;
             }
             // Ocean
             UpdateWaves();

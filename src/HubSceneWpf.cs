@@ -158,7 +158,7 @@ namespace T.Portable.Controls
             /// <summary>
             /// Arm extension eased between 0 (stowed) and 1 (reaching the ship).
             /// </summary>
-            public double C;
+            public double Extension;
         }
         readonly List<Truck> _trucks = new List<Truck>();
         sealed class Truck
